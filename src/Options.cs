@@ -10,7 +10,7 @@ using CommandLine;
 
 namespace Unity.Licensing.Client
 {
-    class Options
+    public class Options
     {
         /// <summary>
         /// Backing field for NamedPipe, so the default is computed once and an explicit value can
