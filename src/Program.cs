@@ -1,0 +1,106 @@
+/*
+ * Entry point: parses the switches, sets up logging (a file in the user directory, and the console
+ * with --debug), builds the container, then runs the first selected command or, with none, the
+ * licensing orchestrator and the pipe server until it shuts down.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CommandLine;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Core;
+using log4net.Layout;
+using log4net.Repository.Hierarchy;
+using Microsoft.Extensions.DependencyInjection;
+using Unity.Licensing.Client.CommandExecutors;
+using Unity.Licensing.Client.Communication;
+using Unity.Licensing.Client.Services;
+using Unity.Licensing.Client.Services.Replication;
+using Unity.Licensing.Genesis;
+using Unity.Licensing.Platform.FileSystem;
+
+namespace Unity.Licensing.Client
+{
+    public static class Program
+    {
+        private static readonly ILog k_Log = LogManager.GetLogger(typeof(Program));
+
+        public static int Main(string[] args)
+        {
+            var result = Parser.Default.ParseArguments<Options>(args);
+            if (result is not Parsed<Options> parsed)
+            {
+                return result.Errors.All(e => e is HelpRequestedError || e is VersionRequestedError) ? 0 : 1;
+            }
+            var options = parsed.Value;
+            ConfigureLogging(options.DebugMode);
+            try
+            {
+                RunAsync(options).GetAwaiter().GetResult();
+                return 0;
+            }
+            catch (Exception e)
+            {
+                k_Log.Error(e);
+                Console.Error.WriteLine($"Error: {e.Message}");
+                return 1;
+            }
+        }
+
+        private static void ConfigureLogging(bool debug)
+        {
+            var layout = new PatternLayout("%date %-5level %logger - %message%newline");
+            var file = new FileAppender { File = Path.Combine(UnityPaths.UnityUserDirectory, "logs", "Unity.Licensing.Client.log"), Layout = layout };
+            file.ActivateOptions();
+            var repository = (Hierarchy)LogManager.GetRepository(typeof(Program).Assembly);
+            BasicConfigurator.Configure(repository, debug ? new IAppender[] { file, new ConsoleAppender { Layout = layout } } : new IAppender[] { file });
+            repository.Root.Level = debug ? Level.Debug : Level.Info;
+        }
+
+        private static async Task RunAsync(Options options)
+        {
+            var services = new ServiceCollection()
+                .AddSingleton(options)
+                .AddClientConfiguration()
+                .AddServiceConfiguration()
+                .AddCertificateStore()
+                .AddResolverFactory()
+                .AddEntitlementResolverProvider()
+                .AddContextProvider()
+                .AddPackageEnforcer()
+                .AddFloatingLicensingService(options.DebugMode)
+                .AddPackageService(options.DebugMode)
+                .AddReplicationService()
+                .AddGenesisClientWithLogging()
+                .AddGenesisLicensingService()
+                .AddLicensingOrchestrator()
+                .AddMultiClientPipeServer();
+            if (options.DebugMode)
+            {
+                services.AddHttpClient(GenesisClient.HttpClientName).AddHttpMessageHandler<HttpConsoleHandler>();
+                services.AddHttpClient<IReplicationService, ReplicationService>().AddHttpMessageHandler<HttpConsoleHandler>();
+            }
+            var provider = services.BuildServiceProvider();
+            ServiceLocator.Initialize(provider);
+
+            var executor = options.ShowContext ? typeof(ContextCommandExecutor)
+                : options.ShowEntitlements || options.ShowAllEntitlements ? typeof(EntitlementsCommandExecutor)
+                : options.SyncEntitlements ? typeof(SyncEntitlementsCommandExecutor)
+                : options.ExecuteLicensingCommand ? typeof(LicensingCommandExecutor)
+                : options.ExecuteGenesisLicensingCommand ? typeof(GenesisLicensingCommandExecutor)
+                : options.ExecutePackageCommand ? typeof(PackageCommandExecutor)
+                : options.ExecuteLicenseActivationCommand ? typeof(LicenseActivationCommandExecutor)
+                : null;
+            if (executor != null)
+            {
+                await ((ICommandExecutor)ActivatorUtilities.CreateInstance(provider, executor)).ExecuteAsync(options);
+                return;
+            }
+            provider.GetRequiredService<ILicensingOrchestrator>().Start();
+            await provider.GetRequiredService<IMultiClientPipeServerFactory>().RunServerAsync(options.NamedPipe);
+        }
+    }
+}
