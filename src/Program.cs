@@ -3,10 +3,6 @@
  * with --debug), builds the container, then runs the first selected command or, with none, the
  * licensing orchestrator and the pipe server until it shuts down.
  */
-using System;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using CommandLine;
 using log4net;
 using log4net.Appender;
@@ -22,85 +18,84 @@ using Unity.Licensing.Client.Services.Replication;
 using Unity.Licensing.Genesis;
 using Unity.Licensing.Platform.FileSystem;
 
-namespace Unity.Licensing.Client
+namespace Unity.Licensing.Client;
+
+public static class Program
 {
-    public static class Program
+    private static readonly ILog k_Log = LogManager.GetLogger(typeof(Program));
+
+    public static int Main(string[] args)
     {
-        private static readonly ILog k_Log = LogManager.GetLogger(typeof(Program));
-
-        public static int Main(string[] args)
+        var result = Parser.Default.ParseArguments<Options>(args);
+        if (result is not Parsed<Options> parsed)
         {
-            var result = Parser.Default.ParseArguments<Options>(args);
-            if (result is not Parsed<Options> parsed)
-            {
-                return result.Errors.All(e => e is HelpRequestedError || e is VersionRequestedError) ? 0 : 1;
-            }
-            var options = parsed.Value;
-            ConfigureLogging(options.DebugMode);
-            try
-            {
-                RunAsync(options).GetAwaiter().GetResult();
-                return 0;
-            }
-            catch (Exception e)
-            {
-                k_Log.Error(e);
-                Console.Error.WriteLine($"Error: {e.Message}");
-                return 1;
-            }
+            return result.Errors.All(e => e is HelpRequestedError || e is VersionRequestedError) ? 0 : 1;
         }
-
-        private static void ConfigureLogging(bool debug)
+        var options = parsed.Value;
+        ConfigureLogging(options.DebugMode);
+        try
         {
-            var layout = new PatternLayout("%date %-5level %logger - %message%newline");
-            var file = new FileAppender { File = Path.Combine(UnityPaths.UnityUserDirectory, "logs", "Unity.Licensing.Client.log"), Layout = layout };
-            file.ActivateOptions();
-            var repository = (Hierarchy)LogManager.GetRepository(typeof(Program).Assembly);
-            BasicConfigurator.Configure(repository, debug ? new IAppender[] { file, new ConsoleAppender { Layout = layout } } : new IAppender[] { file });
-            repository.Root.Level = debug ? Level.Debug : Level.Info;
+            RunAsync(options).GetAwaiter().GetResult();
+            return 0;
         }
-
-        private static async Task RunAsync(Options options)
+        catch (Exception e)
         {
-            var services = new ServiceCollection()
-                .AddSingleton(options)
-                .AddClientConfiguration()
-                .AddServiceConfiguration()
-                .AddCertificateStore()
-                .AddResolverFactory()
-                .AddEntitlementResolverProvider()
-                .AddContextProvider()
-                .AddPackageEnforcer()
-                .AddFloatingLicensingService(options.DebugMode)
-                .AddPackageService(options.DebugMode)
-                .AddReplicationService()
-                .AddGenesisClientWithLogging()
-                .AddGenesisLicensingService()
-                .AddLicensingOrchestrator()
-                .AddMultiClientPipeServer();
-            if (options.DebugMode)
-            {
-                services.AddHttpClient(GenesisClient.HttpClientName).AddHttpMessageHandler<HttpConsoleHandler>();
-                services.AddHttpClient<IReplicationService, ReplicationService>().AddHttpMessageHandler<HttpConsoleHandler>();
-            }
-            var provider = services.BuildServiceProvider();
-            ServiceLocator.Initialize(provider);
-
-            var executor = options.ShowContext ? typeof(ContextCommandExecutor)
-                : options.ShowEntitlements || options.ShowAllEntitlements ? typeof(EntitlementsCommandExecutor)
-                : options.SyncEntitlements ? typeof(SyncEntitlementsCommandExecutor)
-                : options.ExecuteLicensingCommand ? typeof(LicensingCommandExecutor)
-                : options.ExecuteGenesisLicensingCommand ? typeof(GenesisLicensingCommandExecutor)
-                : options.ExecutePackageCommand ? typeof(PackageCommandExecutor)
-                : options.ExecuteLicenseActivationCommand ? typeof(LicenseActivationCommandExecutor)
-                : null;
-            if (executor != null)
-            {
-                await ((ICommandExecutor)ActivatorUtilities.CreateInstance(provider, executor)).ExecuteAsync(options);
-                return;
-            }
-            provider.GetRequiredService<ILicensingOrchestrator>().Start();
-            await provider.GetRequiredService<IMultiClientPipeServerFactory>().RunServerAsync(options.NamedPipe);
+            k_Log.Error(e);
+            Console.Error.WriteLine($"Error: {e.Message}");
+            return 1;
         }
+    }
+
+    private static void ConfigureLogging(bool debug)
+    {
+        var layout = new PatternLayout("%date %-5level %logger - %message%newline");
+        var file = new FileAppender { File = Path.Combine(UnityPaths.UnityUserDirectory, "logs", "Unity.Licensing.Client.log"), Layout = layout };
+        file.ActivateOptions();
+        var repository = (Hierarchy)LogManager.GetRepository(typeof(Program).Assembly);
+        BasicConfigurator.Configure(repository, debug ? new IAppender[] { file, new ConsoleAppender { Layout = layout } } : new IAppender[] { file });
+        repository.Root.Level = debug ? Level.Debug : Level.Info;
+    }
+
+    private static async Task RunAsync(Options options)
+    {
+        var services = new ServiceCollection()
+            .AddSingleton(options)
+            .AddClientConfiguration()
+            .AddServiceConfiguration()
+            .AddCertificateStore()
+            .AddResolverFactory()
+            .AddEntitlementResolverProvider()
+            .AddContextProvider()
+            .AddPackageEnforcer()
+            .AddFloatingLicensingService(options.DebugMode)
+            .AddPackageService(options.DebugMode)
+            .AddReplicationService()
+            .AddGenesisClientWithLogging()
+            .AddGenesisLicensingService()
+            .AddLicensingOrchestrator()
+            .AddMultiClientPipeServer();
+        if (options.DebugMode)
+        {
+            services.AddHttpClient(GenesisClient.HttpClientName).AddHttpMessageHandler<HttpConsoleHandler>();
+            services.AddHttpClient<IReplicationService, ReplicationService>().AddHttpMessageHandler<HttpConsoleHandler>();
+        }
+        var provider = services.BuildServiceProvider();
+        ServiceLocator.Initialize(provider);
+
+        var executor = options.ShowContext ? typeof(ContextCommandExecutor)
+            : options.ShowEntitlements || options.ShowAllEntitlements ? typeof(EntitlementsCommandExecutor)
+            : options.SyncEntitlements ? typeof(SyncEntitlementsCommandExecutor)
+            : options.ExecuteLicensingCommand ? typeof(LicensingCommandExecutor)
+            : options.ExecuteGenesisLicensingCommand ? typeof(GenesisLicensingCommandExecutor)
+            : options.ExecutePackageCommand ? typeof(PackageCommandExecutor)
+            : options.ExecuteLicenseActivationCommand ? typeof(LicenseActivationCommandExecutor)
+            : null;
+        if (executor != null)
+        {
+            await ((ICommandExecutor)ActivatorUtilities.CreateInstance(provider, executor)).ExecuteAsync(options);
+            return;
+        }
+        provider.GetRequiredService<ILicensingOrchestrator>().Start();
+        await provider.GetRequiredService<IMultiClientPipeServerFactory>().RunServerAsync(options.NamedPipe);
     }
 }

@@ -4,35 +4,34 @@
  */
 using Microsoft.Extensions.Configuration;
 
-namespace Unity.Licensing.Client.Configuration
+namespace Unity.Licensing.Client.Configuration;
+
+public interface IServicesConfiguration
 {
-    public interface IServicesConfiguration
+    T GetConfigurationOrDefault<T>(string key, T defaultValue);
+}
+
+public class ServicesConfiguration : IServicesConfiguration
+{
+    private IConfiguration m_Configuration;
+
+    public ServicesConfiguration()
     {
-        T GetConfigurationOrDefault<T>(string key, T defaultValue);
     }
 
-    public class ServicesConfiguration : IServicesConfiguration
+    public ServicesConfiguration(IConfiguration configuration)
     {
-        private IConfiguration m_Configuration;
+        m_Configuration = configuration;
+    }
 
-        public ServicesConfiguration()
-        {
-        }
+    public void Initialize()
+    {
+        m_Configuration = new ConfigurationBuilder().BuildClientConfiguration().Build();
+    }
 
-        public ServicesConfiguration(IConfiguration configuration)
-        {
-            m_Configuration = configuration;
-        }
-
-        public void Initialize()
-        {
-            m_Configuration = new ConfigurationBuilder().BuildClientConfiguration().Build();
-        }
-
-        public T GetConfigurationOrDefault<T>(string key, T defaultValue)
-        {
-            var section = m_Configuration.GetSection(key);
-            return section.Exists() ? section.Get<T>() : defaultValue;
-        }
+    public T GetConfigurationOrDefault<T>(string key, T defaultValue)
+    {
+        var section = m_Configuration.GetSection(key);
+        return section.Exists() ? section.Get<T>() : defaultValue;
     }
 }

@@ -3,53 +3,48 @@
  * legacy machine bindings read from this machine, then the values that the services configuration
  * adds, which win over gathered ones of the same key.
  */
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using log4net;
 
-namespace Unity.Licensing.EntitlementContext
+namespace Unity.Licensing.EntitlementContext;
+
+public interface IContextProvider : IReadOnlyDictionary<string, string>
 {
-    public interface IContextProvider : IReadOnlyDictionary<string, string>
+}
+
+public class ContextProvider : Dictionary<string, string>, IContextProvider
+{
+}
+
+public static class ContextProviderFactory
+{
+    private const string k_MachineIdFile = "/etc/machine-id";
+    private static readonly ILog k_Log = LogManager.GetLogger(typeof(ContextProviderFactory));
+
+    public static IContextProvider CreateInstance(IDictionary<string, string> clientContextConfiguration)
     {
+        var context = new ContextProvider
+        {
+            ["User.Name"] = Environment.UserName,
+            ["Host.Name"] = Environment.MachineName,
+            ["OS.Name"] = RuntimeInformation.OSDescription,
+            ["Legacy.MachineBinding1"] = File.Exists(k_MachineIdFile) ? File.ReadAllText(k_MachineIdFile).Trim() : Environment.MachineName,
+            ["Legacy.MachineBinding2"] = GetMacAddress()
+        };
+        foreach (var pair in clientContextConfiguration)
+        {
+            context[pair.Key] = pair.Value;
+        }
+        k_Log.Debug($"Context created with {context.Count} values");
+        return context;
     }
 
-    public class ContextProvider : Dictionary<string, string>, IContextProvider
+    private static string GetMacAddress()
     {
-    }
-
-    public static class ContextProviderFactory
-    {
-        private const string k_MachineIdFile = "/etc/machine-id";
-        private static readonly ILog k_Log = LogManager.GetLogger(typeof(ContextProviderFactory));
-
-        public static IContextProvider CreateInstance(IDictionary<string, string> clientContextConfiguration)
-        {
-            var context = new ContextProvider
-            {
-                ["User.Name"] = Environment.UserName,
-                ["Host.Name"] = Environment.MachineName,
-                ["OS.Name"] = RuntimeInformation.OSDescription,
-                ["Legacy.MachineBinding1"] = File.Exists(k_MachineIdFile) ? File.ReadAllText(k_MachineIdFile).Trim() : Environment.MachineName,
-                ["Legacy.MachineBinding2"] = GetMacAddress()
-            };
-            foreach (var pair in clientContextConfiguration)
-            {
-                context[pair.Key] = pair.Value;
-            }
-            k_Log.Debug($"Context created with {context.Count} values");
-            return context;
-        }
-
-        private static string GetMacAddress()
-        {
-            return NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                .Select(n => n.GetPhysicalAddress().ToString())
-                .FirstOrDefault(a => a.Length > 0) ?? string.Empty;
-        }
+        return NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+            .Select(n => n.GetPhysicalAddress().ToString())
+            .FirstOrDefault(a => a.Length > 0) ?? string.Empty;
     }
 }

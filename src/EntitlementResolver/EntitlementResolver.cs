@@ -4,179 +4,167 @@
  * verify against a certificate of LicensePublicKeyCertificateStore. A file that cannot be read is
  * kept as an error with its reason, and the other files are still read.
  */
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using Unity.Licensing.Client;
 
-namespace Unity.Licensing.EntitlementResolver
+namespace Unity.Licensing.EntitlementResolver;
+
+public interface ILicensePublicKeyCertificateStore
 {
-    public interface ILicensePublicKeyCertificateStore
-    {
-        IReadOnlyList<X509Certificate2> Certificates { get; }
-    }
+    IReadOnlyList<X509Certificate2> Certificates { get; }
+}
 
-    // The maker's public keys are not part of this source, so the store holds none and no licence
-    // signature verifies.
-    public class LicensePublicKeyCertificateStore : ILicensePublicKeyCertificateStore
-    {
-        public IReadOnlyList<X509Certificate2> Certificates { get; } = Array.Empty<X509Certificate2>();
-    }
+// The maker's public keys are not part of this source, so the store holds none and no licence
+// signature verifies.
+public class LicensePublicKeyCertificateStore : ILicensePublicKeyCertificateStore
+{
+    public IReadOnlyList<X509Certificate2> Certificates { get; } = Array.Empty<X509Certificate2>();
+}
 
-    public class Entitlement
-    {
-        public string Id { get; set; }
-        public string Owner { get; set; }
-        public DateTime? StartDate { get; set; }
-        public DateTime? ExpirationDate { get; set; }
-        public string File { get; set; }
-        public string Reason { get; set; }
-        public bool Granted => Reason == null;
-    }
+public class Entitlement
+{
+    public string Id { get; set; }
+    public string Owner { get; set; }
+    public DateTime? StartDate { get; set; }
+    public DateTime? ExpirationDate { get; set; }
+    public string File { get; set; }
+    public string Reason { get; set; }
+    public bool Granted => Reason == null;
+}
 
-    public class EntitlementResolver
-    {
-        public List<Entitlement> Entitlements { get; } = new List<Entitlement>();
-        public List<string> Errors { get; } = new List<string>();
-        public IEnumerable<Entitlement> GrantedEntitlements => Entitlements.Where(e => e.Granted);
-    }
+public class EntitlementResolver
+{
+    public List<Entitlement> Entitlements { get; } = new List<Entitlement>();
+    public List<string> Errors { get; } = new List<string>();
+    public IEnumerable<Entitlement> GrantedEntitlements => Entitlements.Where(e => e.Granted);
+}
 
-    public interface IResolverFactory
-    {
-        EntitlementResolver Create(IEnumerable<string> licenseFiles);
-    }
+public interface IResolverFactory
+{
+    EntitlementResolver Create(IEnumerable<string> licenseFiles);
+}
 
-    public class ResolverFactory : IResolverFactory
+public class ResolverFactory(ILicensePublicKeyCertificateStore store) : IResolverFactory
+{
+    public EntitlementResolver Create(IEnumerable<string> licenseFiles)
     {
-        private readonly ILicensePublicKeyCertificateStore m_Store;
-
-        public ResolverFactory(ILicensePublicKeyCertificateStore store)
+        var resolver = new EntitlementResolver();
+        foreach (var file in licenseFiles)
         {
-            m_Store = store;
-        }
-
-        public EntitlementResolver Create(IEnumerable<string> licenseFiles)
-        {
-            var resolver = new EntitlementResolver();
-            foreach (var file in licenseFiles)
-            {
-                try
-                {
-                    resolver.Entitlements.AddRange(Read(file));
-                }
-                catch (Exception e) when (e is IOException || e is XmlException || e is FormatException || e is UnauthorizedAccessException)
-                {
-                    resolver.Errors.Add($"{file}: {e.Message}");
-                }
-            }
-            return resolver;
-        }
-
-        private IEnumerable<Entitlement> Read(string file)
-        {
-            var document = new XmlDocument { PreserveWhitespace = true };
-            document.Load(file);
-            if (document.DocumentElement?.Name != "License")
-            {
-                throw new InvalidDataException("not a licence: the root element is not <License>");
-            }
-            var reason = CheckSignature(document);
-            return document.DocumentElement.SelectNodes("Entitlement").Cast<XmlElement>().Select(e => new Entitlement
-            {
-                Id = e.GetAttribute("id"),
-                Owner = e.GetAttribute("owner"),
-                StartDate = ParseDate(e.GetAttribute("startDate")),
-                ExpirationDate = ParseDate(e.GetAttribute("expirationDate")),
-                File = file
-            }).Select(e =>
-            {
-                e.Reason = reason ?? CheckDates(e);
-                return e;
-            }).ToList();
-        }
-
-        private string CheckSignature(XmlDocument document)
-        {
-            var signature = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
-            if (signature.Count == 0)
-            {
-                return "the licence is not signed";
-            }
             try
             {
-                var signedXml = new SignedXml(document);
-                signedXml.LoadXml((XmlElement)signature[0]);
-                return m_Store.Certificates.Any(c => signedXml.CheckSignature(c, true))
-                    ? null
-                    : "the signature does not match a trusted licence certificate";
+                resolver.Entitlements.AddRange(Read(file));
             }
-            catch (CryptographicException e)
+            catch (Exception e) when (e is IOException || e is XmlException || e is FormatException || e is UnauthorizedAccessException)
             {
-                return $"the signature is invalid: {e.Message}";
+                resolver.Errors.Add($"{file}: {e.Message}");
             }
         }
+        return resolver;
+    }
 
-        private static string CheckDates(Entitlement entitlement)
+    private IEnumerable<Entitlement> Read(string file)
+    {
+        var document = new XmlDocument { PreserveWhitespace = true };
+        document.Load(file);
+        if (document.DocumentElement?.Name != "License")
         {
-            var now = DateTime.UtcNow;
-            if (entitlement.StartDate > now)
-            {
-                return "the entitlement is not valid yet";
-            }
-            return entitlement.ExpirationDate < now ? "the entitlement has expired" : null;
+            throw new InvalidDataException("not a licence: the root element is not <License>");
         }
-
-        private static DateTime? ParseDate(string value)
+        var reason = CheckSignature(document);
+        return document.DocumentElement.SelectNodes("Entitlement").Cast<XmlElement>().Select(e => new Entitlement
         {
-            return string.IsNullOrEmpty(value)
+            Id = e.GetAttribute("id"),
+            Owner = e.GetAttribute("owner"),
+            StartDate = ParseDate(e.GetAttribute("startDate")),
+            ExpirationDate = ParseDate(e.GetAttribute("expirationDate")),
+            File = file
+        }).Select(e =>
+        {
+            e.Reason = reason ?? CheckDates(e);
+            return e;
+        }).ToList();
+    }
+
+    private string CheckSignature(XmlDocument document)
+    {
+        var signature = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
+        if (signature.Count == 0)
+        {
+            return "the licence is not signed";
+        }
+        try
+        {
+            var signedXml = new SignedXml(document);
+            signedXml.LoadXml((XmlElement)signature[0]);
+            return store.Certificates.Any(c => signedXml.CheckSignature(c, true))
                 ? null
-                : DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+                : "the signature does not match a trusted licence certificate";
+        }
+        catch (CryptographicException e)
+        {
+            return $"the signature is invalid: {e.Message}";
         }
     }
 
-    public interface IEntitlementResolverProvider
+    private static string CheckDates(Entitlement entitlement)
     {
-        EntitlementResolver Resolver { get; }
-        void Reload();
+        var now = DateTime.UtcNow;
+        if (entitlement.StartDate > now)
+        {
+            return "the entitlement is not valid yet";
+        }
+        return entitlement.ExpirationDate < now ? "the entitlement has expired" : null;
     }
 
-    // Reads the entitlement licence, the floating lease files beside it and each --license file.
-    public class EntitlementResolverProvider : IEntitlementResolverProvider
+    private static DateTime? ParseDate(string value)
     {
-        private readonly IResolverFactory m_Factory;
-        private readonly Options m_Options;
-        private EntitlementResolver m_Resolver;
+        return string.IsNullOrEmpty(value)
+            ? null
+            : DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+    }
+}
 
-        public EntitlementResolverProvider(IResolverFactory factory, Options options)
-        {
-            m_Factory = factory;
-            m_Options = options;
-        }
+public interface IEntitlementResolverProvider
+{
+    EntitlementResolver Resolver { get; }
+    void Reload();
+}
 
-        public EntitlementResolver Resolver
+// Reads the entitlement licence, the floating lease files beside it and each --license file.
+public class EntitlementResolverProvider : IEntitlementResolverProvider
+{
+    private readonly IResolverFactory m_Factory;
+    private readonly Options m_Options;
+    private EntitlementResolver m_Resolver;
+
+    public EntitlementResolverProvider(IResolverFactory factory, Options options)
+    {
+        m_Factory = factory;
+        m_Options = options;
+    }
+
+    public EntitlementResolver Resolver
+    {
+        get
         {
-            get
+            if (m_Resolver == null)
             {
-                if (m_Resolver == null)
-                {
-                    Reload();
-                }
-                return m_Resolver;
+                Reload();
             }
+            return m_Resolver;
         }
+    }
 
-        public void Reload()
-        {
-            var folder = Path.GetDirectoryName(LicensingClientPaths.UnityEntitlementLicenseFilePath);
-            var files = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xml").OrderBy(f => f).ToList() : new List<string>();
-            files.AddRange(m_Options.LicenseFiles ?? Enumerable.Empty<string>());
-            m_Resolver = m_Factory.Create(files);
-        }
+    public void Reload()
+    {
+        var folder = Path.GetDirectoryName(LicensingClientPaths.UnityEntitlementLicenseFilePath);
+        var files = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xml").OrderBy(f => f).ToList() : new List<string>();
+        files.AddRange(m_Options.LicenseFiles ?? Enumerable.Empty<string>());
+        m_Resolver = m_Factory.Create(files);
     }
 }

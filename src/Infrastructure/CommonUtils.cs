@@ -2,28 +2,25 @@
  * Small helpers shared by several areas: the SHA-1 digest behind the machine id, and turning an
  * HTTP response into its body or an exception that carries the server's status and message.
  */
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading.Tasks;
 
-namespace Unity.Licensing.Infrastructure
+namespace Unity.Licensing.Infrastructure;
+
+public static class CommonUtils
 {
-    public static class CommonUtils
+    public static byte[] ComputeSHA1Hash(string value)
     {
-        public static byte[] ComputeSHA1Hash(string value)
-        {
-            return SHA1.HashData(Encoding.UTF8.GetBytes(value ?? string.Empty));
-        }
+        return SHA1.HashData(Encoding.UTF8.GetBytes(value ?? string.Empty));
+    }
 
-        public static async Task<string> ReadSuccessContentAsync(HttpResponseMessage response)
+    public static async Task<string> ReadSuccessContentAsync(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode)
         {
-            var body = await response.Content.ReadAsStringAsync();
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new HttpRequestException($"{(int)response.StatusCode} {response.ReasonPhrase}: {body}", null, response.StatusCode);
-            }
-            return body;
+            throw new HttpRequestException($"{(int)response.StatusCode} {response.ReasonPhrase}: {body}", null, response.StatusCode);
         }
+        return body;
     }
 }

@@ -2,45 +2,42 @@
  * Tells which operating system the client runs on, and whether a folder can be written, so that
  * callers can choose platform-specific values and fail early on read-only targets.
  */
-using System;
-using System.IO;
 
-namespace Unity.Licensing.Platform
+namespace Unity.Licensing.Platform;
+
+public interface IRuntimeInfo
 {
-    public interface IRuntimeInfo
-    {
-        bool IsWindows { get; }
-        bool IsOSX { get; }
-    }
+    bool IsWindows { get; }
+    bool IsOSX { get; }
+}
 
-    public class RuntimeInfo : IRuntimeInfo
-    {
-        public bool IsWindows => OperatingSystem.IsWindows();
-        public bool IsOSX => OperatingSystem.IsMacOS();
-    }
+public class RuntimeInfo : IRuntimeInfo
+{
+    public bool IsWindows => OperatingSystem.IsWindows();
+    public bool IsOSX => OperatingSystem.IsMacOS();
+}
 
-    public static class PlatformHelper
-    {
-        public static IRuntimeInfo RuntimeInfo { get; } = new RuntimeInfo();
-    }
+public static class PlatformHelper
+{
+    public static IRuntimeInfo RuntimeInfo { get; } = new RuntimeInfo();
+}
 
-    public class PlatformPermissionService
+public class PlatformPermissionService
+{
+    // Creates and drops a probe file, which covers missing folders, read-only mounts and ACLs.
+    public bool CanWrite(string folderPath)
     {
-        // Creates and drops a probe file, which covers missing folders, read-only mounts and ACLs.
-        public bool CanWrite(string folderPath)
+        try
         {
-            try
+            using (new FileStream(Path.Combine(folderPath, Path.GetRandomFileName()), FileMode.CreateNew,
+                       FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose))
             {
-                using (new FileStream(Path.Combine(folderPath, Path.GetRandomFileName()), FileMode.CreateNew,
-                           FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose))
-                {
-                    return true;
-                }
+                return true;
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                return false;
-            }
+        }
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+        {
+            return false;
         }
     }
 }

@@ -2,79 +2,74 @@
  * Shared services: the HTTP logging handler, the static service locator, and the orchestrator
  * that loads the licences at start and updates the entitlement licence on a timer.
  */
-using System;
-using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
 using log4net;
 using Microsoft.Extensions.DependencyInjection;
 using Unity.Licensing.Client.Services.Licensing;
 using Unity.Licensing.EntitlementResolver;
 
-namespace Unity.Licensing.Client.Services
+namespace Unity.Licensing.Client.Services;
+
+public class LoggingHttpHandler<T> : DelegatingHandler
 {
-    public class LoggingHttpHandler<T> : DelegatingHandler
-    {
-        private static readonly ILog k_Log = LogManager.GetLogger(typeof(T));
+    private static readonly ILog k_Log = LogManager.GetLogger(typeof(T));
 
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            k_Log.Info($"{request.Method} {request.RequestUri}");
-            var response = await base.SendAsync(request, cancellationToken);
-            k_Log.Info($"{request.Method} {request.RequestUri}: {(int)response.StatusCode} {response.StatusCode}");
-            return response;
-        }
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        k_Log.Info($"{request.Method} {request.RequestUri}");
+        var response = await base.SendAsync(request, cancellationToken);
+        k_Log.Info($"{request.Method} {request.RequestUri}: {(int)response.StatusCode} {response.StatusCode}");
+        return response;
+    }
+}
+
+public static class ServiceLocator
+{
+    private static IServiceProvider s_Provider;
+
+    public static void Initialize(IServiceProvider provider) => s_Provider = provider;
+
+    public static T GetService<T>() => s_Provider.GetService<T>();
+}
+
+public interface ILicensingOrchestrator
+{
+    void Start();
+}
+
+public class LicensingOrchestrator : ILicensingOrchestrator
+{
+    private static readonly ILog k_Log = LogManager.GetLogger(typeof(LicensingOrchestrator));
+    private readonly IEntitlementResolverProvider m_ResolverProvider;
+    private readonly IGenesisLicensingService m_LicensingService;
+    private readonly LicensingClientConfiguration m_Configuration;
+    private Timer m_Timer;
+
+    public LicensingOrchestrator(IEntitlementResolverProvider resolverProvider, IGenesisLicensingService licensingService,
+        LicensingClientConfiguration configuration)
+    {
+        m_ResolverProvider = resolverProvider;
+        m_LicensingService = licensingService;
+        m_Configuration = configuration;
     }
 
-    public static class ServiceLocator
+    public void Start()
     {
-        private static IServiceProvider s_Provider;
-
-        public static void Initialize(IServiceProvider provider) => s_Provider = provider;
-
-        public static T GetService<T>() => s_Provider.GetService<T>();
+        m_ResolverProvider.Reload();
+        var interval = m_Configuration.LicenseUpdateIntervalMinutes;
+        m_Timer = new Timer(_ => UpdateLicenseAsync().Wait(), null, interval, interval);
     }
 
-    public interface ILicensingOrchestrator
+    internal async Task UpdateLicenseAsync()
     {
-        void Start();
-    }
-
-    public class LicensingOrchestrator : ILicensingOrchestrator
-    {
-        private static readonly ILog k_Log = LogManager.GetLogger(typeof(LicensingOrchestrator));
-        private readonly IEntitlementResolverProvider m_ResolverProvider;
-        private readonly IGenesisLicensingService m_LicensingService;
-        private readonly LicensingClientConfiguration m_Configuration;
-        private Timer m_Timer;
-
-        public LicensingOrchestrator(IEntitlementResolverProvider resolverProvider, IGenesisLicensingService licensingService,
-            LicensingClientConfiguration configuration)
+        try
         {
-            m_ResolverProvider = resolverProvider;
-            m_LicensingService = licensingService;
-            m_Configuration = configuration;
-        }
-
-        public void Start()
-        {
+            await m_LicensingService.UpdateLicenseAsync();
             m_ResolverProvider.Reload();
-            var interval = m_Configuration.LicenseUpdateIntervalMinutes;
-            m_Timer = new Timer(_ => UpdateLicenseAsync().Wait(), null, interval, interval);
+            k_Log.Info("Entitlement licence updated");
         }
-
-        internal async Task UpdateLicenseAsync()
+        catch (Exception e)
         {
-            try
-            {
-                await m_LicensingService.UpdateLicenseAsync();
-                m_ResolverProvider.Reload();
-                k_Log.Info("Entitlement licence updated");
-            }
-            catch (Exception e)
-            {
-                k_Log.Error($"Entitlement licence update failed: {e.Message}");
-            }
+            k_Log.Error($"Entitlement licence update failed: {e.Message}");
         }
     }
 }

@@ -2,25 +2,22 @@
  * Describes this machine for a manual activation request: OS, architecture, processor count,
  * machine name and the .NET runtime.
  */
-using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
-namespace Unity.Licensing.EntitlementContext.SystemInfo
+namespace Unity.Licensing.EntitlementContext.SystemInfo;
+
+public static class SystemInfoProvider
 {
-    public static class SystemInfoProvider
+    public static IDictionary<string, string> GetSystemInfo()
     {
-        public static IDictionary<string, string> GetSystemInfo()
+        return new Dictionary<string, string>
         {
-            return new Dictionary<string, string>
-            {
-                ["OperatingSystem"] = RuntimeInformation.OSDescription,
-                ["OperatingSystemVersion"] = Environment.OSVersion.VersionString,
-                ["Architecture"] = RuntimeInformation.OSArchitecture.ToString(),
-                ["ProcessorCount"] = Environment.ProcessorCount.ToString(),
-                ["MachineName"] = Environment.MachineName,
-                ["Runtime"] = RuntimeInformation.FrameworkDescription
-            };
-        }
+            ["OperatingSystem"] = RuntimeInformation.OSDescription,
+            ["OperatingSystemVersion"] = Environment.OSVersion.VersionString,
+            ["Architecture"] = RuntimeInformation.OSArchitecture.ToString(),
+            ["ProcessorCount"] = Environment.ProcessorCount.ToString(),
+            ["MachineName"] = Environment.MachineName,
+            ["Runtime"] = RuntimeInformation.FrameworkDescription
+        };
     }
 }

@@ -2,35 +2,33 @@
  * The file calls that the licensing services make, behind one class so that they read the same
  * way everywhere; writing a file creates its folder first.
  */
-using System.IO;
 using System.Xml;
 
-namespace Unity.Licensing.Infrastructure.FileSystem
+namespace Unity.Licensing.Infrastructure.FileSystem;
+
+public class FileSystem
 {
-    public class FileSystem
+    public bool Exists(string path) => File.Exists(path);
+
+    public string ReadAllText(string path) => File.ReadAllText(path);
+
+    public void WriteAllText(string path, string content)
     {
-        public bool Exists(string path) => File.Exists(path);
-
-        public string ReadAllText(string path) => File.ReadAllText(path);
-
-        public void WriteAllText(string path, string content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            File.WriteAllText(path, content);
-        }
-
-        public void Delete(string path) => File.Delete(path);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+        File.WriteAllText(path, content);
     }
 
-    public class XmlWriter
+    public void Delete(string path) => File.Delete(path);
+}
+
+public class XmlWriter
+{
+    public void Write(XmlDocument document, string path)
     {
-        public void Write(XmlDocument document, string path)
+        var settings = new XmlWriterSettings { Indent = true };
+        using (var writer = System.Xml.XmlWriter.Create(path, settings))
         {
-            var settings = new XmlWriterSettings { Indent = true };
-            using (var writer = System.Xml.XmlWriter.Create(path, settings))
-            {
-                document.Save(writer);
-            }
+            document.Save(writer);
         }
     }
 }

@@ -2,69 +2,58 @@
  * The package access list: validated against the embedded packages.xsd, read into package name
  * and entitlement pairs, and cached in the user directory.
  */
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
 using Unity.Licensing.Client.Configuration;
 
-namespace Unity.Licensing.EntitlementResolver.Package.Xml
+namespace Unity.Licensing.EntitlementResolver.Package.Xml;
+
+public class PackageAccess
 {
-    public class PackageAccess
+    public string Name { get; set; }
+    public string Entitlement { get; set; }
+}
+
+public class PackagesXmlSchemaValidator
+{
+    private readonly XmlSchemaSet m_Schemas = new XmlSchemaSet();
+
+    public PackagesXmlSchemaValidator()
     {
-        public string Name { get; set; }
-        public string Entitlement { get; set; }
-    }
-
-    public class PackagesXmlSchemaValidator
-    {
-        private readonly XmlSchemaSet m_Schemas = new XmlSchemaSet();
-
-        public PackagesXmlSchemaValidator()
+        using (var stream = typeof(PackagesXmlSchemaValidator).Assembly.GetManifestResourceStream("packages.xsd"))
         {
-            using (var stream = typeof(PackagesXmlSchemaValidator).Assembly.GetManifestResourceStream("packages.xsd"))
-            {
-                m_Schemas.Add(null, System.Xml.XmlReader.Create(stream));
-            }
-        }
-
-        // Throws XmlSchemaValidationException, or XmlException for text that is not XML.
-        public void Validate(string xml)
-        {
-            XDocument.Parse(xml).Validate(m_Schemas, null);
+            m_Schemas.Add(null, System.Xml.XmlReader.Create(stream));
         }
     }
 
-    public interface IPackagesXmlReader
+    // Throws XmlSchemaValidationException, or XmlException for text that is not XML.
+    public void Validate(string xml)
     {
-        List<PackageAccess> Parse(string xml);
-        List<PackageAccess> ReadCache();
+        XDocument.Parse(xml).Validate(m_Schemas, null);
+    }
+}
+
+public interface IPackagesXmlReader
+{
+    List<PackageAccess> Parse(string xml);
+    List<PackageAccess> ReadCache();
+}
+
+public class PackagesXmlReader(PackageServiceConfiguration configuration) : IPackagesXmlReader
+{
+    public List<PackageAccess> Parse(string xml)
+    {
+        return XDocument.Parse(xml).Root.Elements("package").Select(p => new PackageAccess
+        {
+            Name = (string)p.Attribute("name"),
+            Entitlement = (string)p.Attribute("entitlement")
+        }).ToList();
     }
 
-    public class PackagesXmlReader : IPackagesXmlReader
+    // Null when no list has been downloaded yet.
+    public List<PackageAccess> ReadCache()
     {
-        private readonly PackageServiceConfiguration m_Configuration;
-
-        public PackagesXmlReader(PackageServiceConfiguration configuration)
-        {
-            m_Configuration = configuration;
-        }
-
-        public List<PackageAccess> Parse(string xml)
-        {
-            return XDocument.Parse(xml).Root.Elements("package").Select(p => new PackageAccess
-            {
-                Name = (string)p.Attribute("name"),
-                Entitlement = (string)p.Attribute("entitlement")
-            }).ToList();
-        }
-
-        // Null when no list has been downloaded yet.
-        public List<PackageAccess> ReadCache()
-        {
-            return File.Exists(m_Configuration.CacheFilePath) ? Parse(File.ReadAllText(m_Configuration.CacheFilePath)) : null;
-        }
+        return File.Exists(configuration.CacheFilePath) ? Parse(File.ReadAllText(configuration.CacheFilePath)) : null;
     }
 }
