@@ -1,7 +1,5 @@
 /*
- * Entry point: parses the switches, sets up logging (a file in the user directory, and the console
- * with --debug), builds the container, then runs the first selected command or, with none, the
- * licensing orchestrator and the pipe server until it shuts down.
+ * Entry point: runs the selected command, or else the licensing orchestrator and the pipe server.
  */
 using CommandLine;
 using log4net;
@@ -14,8 +12,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Unity.Licensing.Client.CommandExecutors;
 using Unity.Licensing.Client.Communication;
 using Unity.Licensing.Client.Services;
-using Unity.Licensing.Client.Services.Replication;
-using Unity.Licensing.Genesis;
 using Unity.Licensing.Platform.FileSystem;
 
 namespace Unity.Licensing.Client;
@@ -74,11 +70,6 @@ public static class Program
             .AddGenesisLicensingService()
             .AddLicensingOrchestrator()
             .AddMultiClientPipeServer();
-        if (options.DebugMode)
-        {
-            services.AddHttpClient(GenesisClient.HttpClientName).AddHttpMessageHandler<HttpConsoleHandler>();
-            services.AddHttpClient<IReplicationService, ReplicationService>().AddHttpMessageHandler<HttpConsoleHandler>();
-        }
         var provider = services.BuildServiceProvider();
         ServiceLocator.Initialize(provider);
 

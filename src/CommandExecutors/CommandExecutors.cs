@@ -1,7 +1,5 @@
 /*
- * The one-shot commands that Program runs for the switches of Options, one executor a command
- * group, each printing its result to the console, and the handler that prints HTTP traffic with
- * --debug.
+ * One executor a command group, and the handler that prints HTTP traffic with --debug.
  */
 using Unity.Licensing.Client.Services.LicenseActivation;
 using Unity.Licensing.Client.Services.Licensing;

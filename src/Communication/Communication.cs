@@ -1,8 +1,6 @@
 /*
- * The named-pipe server. Each connection gets its own scope, context and handler; a message is one
- * line of JSON whose messageType picks a controller, and every message, failed ones included, gets
- * one line of JSON back. With an auto-shutdown delay set, the server stops when no client has
- * been connected for that long.
+ * The named-pipe server: one JSON line a message, whose messageType picks a controller, and one
+ * JSON line back; it stops after the auto-shutdown delay with no client.
  */
 using System.IO.Pipes;
 using System.Text.Json.Nodes;

@@ -1,43 +1,33 @@
 /*
- * Settings of the remote services: base URLs from the services configuration, each with the
- * --environment suffix when one is given, the context values that the configuration adds, and the
- * package access list's URL and cache file. A missing URL names its key and the file to set it in.
+ * Settings of the remote services: base URLs with the --environment suffix, the context values
+ * of the configuration, and the package access list's URL and cache file.
  */
 using Unity.Licensing.Platform.FileSystem;
 
 namespace Unity.Licensing.Client.Configuration;
 
-public class LicensingServiceConfiguration
+public class LicensingServiceConfiguration(IServicesConfiguration configuration, Options options)
 {
     internal const string LicensingServiceUrlKey = "licensingServiceBaseUrl";
     internal const string GenesisApiUrlKey = "genesisApiUrl";
     internal const string ClientContextKey = "clientContext";
-
-    private readonly IServicesConfiguration m_Configuration;
-    private readonly Options m_Options;
-
-    public LicensingServiceConfiguration(IServicesConfiguration configuration, Options options)
-    {
-        m_Configuration = configuration;
-        m_Options = options;
-    }
 
     public string LicensingServiceBaseUrl => GetBaseUrl(LicensingServiceUrlKey);
 
     public string GenesisApiUrl => GetBaseUrl(GenesisApiUrlKey);
 
     public Dictionary<string, string> ClientContextConfiguration =>
-        m_Configuration.GetConfigurationOrDefault(ClientContextKey, new Dictionary<string, string>());
+        configuration.GetConfigurationOrDefault(ClientContextKey, new Dictionary<string, string>());
 
     internal string GetBaseUrl(string key)
     {
-        var url = m_Configuration.GetConfigurationOrDefault<string>(key, null);
+        var url = configuration.GetConfigurationOrDefault<string>(key, null);
         if (string.IsNullOrEmpty(url))
         {
             throw new InvalidDataException($"{key} is not set in {UnityPaths.ServicesConfigurationFile}");
         }
         url = url.TrimEnd('/') + "/";
-        return string.IsNullOrEmpty(m_Options.Environment) ? url : $"{url}{m_Options.Environment}/";
+        return string.IsNullOrEmpty(options.Environment) ? url : $"{url}{options.Environment}/";
     }
 }
 
@@ -46,18 +36,11 @@ public class ReplicationServiceConfiguration(LicensingServiceConfiguration confi
     public string ReplicationUrl => configuration.LicensingServiceBaseUrl + "v1/replication";
 }
 
-public class PackageServiceConfiguration
+public class PackageServiceConfiguration(IServicesConfiguration configuration)
 {
     internal const string PackagesAclUrlKey = "packagesAclUrl";
 
-    private readonly IServicesConfiguration m_Configuration;
-
-    public PackageServiceConfiguration(IServicesConfiguration configuration)
-    {
-        m_Configuration = configuration;
-    }
-
-    public string PackagesAclUrl => m_Configuration.GetConfigurationOrDefault<string>(PackagesAclUrlKey, null)
+    public string PackagesAclUrl => configuration.GetConfigurationOrDefault<string>(PackagesAclUrlKey, null)
                                     ?? throw new InvalidDataException($"{PackagesAclUrlKey} is not set in {UnityPaths.ServicesConfigurationFile}");
 
     public string CacheFilePath => Path.Combine(UnityPaths.UnityUserDirectory, "packages", "packages-acl.xml");

@@ -1,6 +1,5 @@
 /*
- * Reads typed values from the services configuration JSON files. A key that is absent yields the
- * caller's default; the parameterless constructor builds its own configuration in Initialize.
+ * Reads typed values from the services configuration JSON files; an absent key gives the default.
  */
 using Microsoft.Extensions.Configuration;
 

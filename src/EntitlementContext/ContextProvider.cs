@@ -1,7 +1,6 @@
 /*
- * The context that describes who and where the client runs: user, host and OS names and the
- * legacy machine bindings read from this machine, then the values that the services configuration
- * adds, which win over gathered ones of the same key.
+ * The context of user, host, OS and machine bindings of this machine, plus the values that the
+ * services configuration adds.
  */
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;

@@ -1,8 +1,6 @@
 /*
- * Reads licence files and decides which of their entitlements are granted. A licence is a
- * <License> element holding <Entitlement> elements and an enveloped XML signature, which must
- * verify against a certificate of LicensePublicKeyCertificateStore. A file that cannot be read is
- * kept as an error with its reason, and the other files are still read.
+ * Reads licence files (<License> with <Entitlement> elements and an XML signature checked against
+ * LicensePublicKeyCertificateStore); an unreadable file is kept as an error and the rest are read.
  */
 using System.Globalization;
 using System.Security.Cryptography;
@@ -114,11 +112,8 @@ public class ResolverFactory(ILicensePublicKeyCertificateStore store) : IResolve
     private static string CheckDates(Entitlement entitlement)
     {
         var now = DateTime.UtcNow;
-        if (entitlement.StartDate > now)
-        {
-            return "the entitlement is not valid yet";
-        }
-        return entitlement.ExpirationDate < now ? "the entitlement has expired" : null;
+        return entitlement.StartDate > now ? "the entitlement is not valid yet"
+            : entitlement.ExpirationDate < now ? "the entitlement has expired" : null;
     }
 
     private static DateTime? ParseDate(string value)
@@ -136,35 +131,19 @@ public interface IEntitlementResolverProvider
 }
 
 // Reads the entitlement licence, the floating lease files beside it and each --license file.
-public class EntitlementResolverProvider : IEntitlementResolverProvider
+public class EntitlementResolverProvider(IResolverFactory factory, Options options) : IEntitlementResolverProvider
 {
-    private readonly IResolverFactory m_Factory;
-    private readonly Options m_Options;
     private EntitlementResolver m_Resolver;
 
-    public EntitlementResolverProvider(IResolverFactory factory, Options options)
-    {
-        m_Factory = factory;
-        m_Options = options;
-    }
+    public EntitlementResolver Resolver => m_Resolver ??= Load();
 
-    public EntitlementResolver Resolver
-    {
-        get
-        {
-            if (m_Resolver == null)
-            {
-                Reload();
-            }
-            return m_Resolver;
-        }
-    }
+    public void Reload() => m_Resolver = Load();
 
-    public void Reload()
+    private EntitlementResolver Load()
     {
         var folder = Path.GetDirectoryName(LicensingClientPaths.UnityEntitlementLicenseFilePath);
         var files = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xml").OrderBy(f => f).ToList() : new List<string>();
-        files.AddRange(m_Options.LicenseFiles ?? Enumerable.Empty<string>());
-        m_Resolver = m_Factory.Create(files);
+        files.AddRange(options.LicenseFiles ?? Enumerable.Empty<string>());
+        return factory.Create(files);
     }
 }

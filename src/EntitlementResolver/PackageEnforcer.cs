@@ -1,6 +1,5 @@
 /*
- * Decides whether a package may be used: a package on the cached access list needs its
- * entitlement granted, and a package that the list does not name is free to use.
+ * A package on the cached access list needs its entitlement granted; others are free to use.
  */
 using Unity.Licensing.EntitlementResolver.Package.Xml;
 

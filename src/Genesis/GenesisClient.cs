@@ -1,7 +1,6 @@
 /*
- * Typed HTTP client of the licensing web API (seats, activations and licence files). Requests
- * carry the access token as a bearer token: one given on the command line, one obtained by
- * logging in, or the one that the token cache file holds at the time of the request.
+ * Typed HTTP client of the licensing web API, with the access token given, obtained by login, or
+ * read from the token cache file at the time of the request.
  */
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -13,25 +12,17 @@ using Unity.Licensing.Platform.FileSystem;
 
 namespace Unity.Licensing.Genesis;
 
-public class GenesisClient
+public class GenesisClient(HttpClient client, string accessToken)
 {
     internal const string HttpClientName = nameof(GenesisClient);
-    private readonly HttpClient m_Client;
-    private string m_AccessToken;
-
-    public GenesisClient(HttpClient client, string accessToken)
-    {
-        m_Client = client;
-        m_AccessToken = accessToken;
-    }
 
     private string AccessToken =>
-        m_AccessToken ?? (File.Exists(GenesisClientFactory.TokenCacheFile) ? File.ReadAllText(GenesisClientFactory.TokenCacheFile).Trim() : null);
+        accessToken ?? (File.Exists(GenesisClientFactory.TokenCacheFile) ? File.ReadAllText(GenesisClientFactory.TokenCacheFile).Trim() : null);
 
     public async Task LoginAsync(string username, string password)
     {
-        var response = await m_Client.PostAsJsonAsync("v1/login", new { username, password });
-        m_AccessToken = (string)JsonNode.Parse(await CommonUtils.ReadSuccessContentAsync(response))?["accessToken"];
+        var response = await client.PostAsJsonAsync("v1/login", new { username, password });
+        accessToken = (string)JsonNode.Parse(await CommonUtils.ReadSuccessContentAsync(response))?["accessToken"];
     }
 
     public Task<string> GetSeatsAsync(string organization, string machineId) =>
@@ -53,7 +44,7 @@ public class GenesisClient
         }
         var request = new HttpRequestMessage(method, path) { Content = body == null ? null : JsonContent.Create(body) };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return await CommonUtils.ReadSuccessContentAsync(await m_Client.SendAsync(request));
+        return await CommonUtils.ReadSuccessContentAsync(await client.SendAsync(request));
     }
 }
 
@@ -63,31 +54,21 @@ public interface IGenesisClientFactory
     GenesisClient CreateFromTokenCache();
 }
 
-public class GenesisClientFactory : IGenesisClientFactory
+public class GenesisClientFactory(IHttpClientFactory httpClientFactory) : IGenesisClientFactory
 {
     internal static string TokenCacheFile => Path.Combine(UnityPaths.UnityUserDirectory, "config", "accessToken");
-    private readonly IHttpClientFactory m_HttpClientFactory;
 
-    public GenesisClientFactory(IHttpClientFactory httpClientFactory)
-    {
-        m_HttpClientFactory = httpClientFactory;
-    }
-
-    public GenesisClient Create(string accessToken) => new GenesisClient(m_HttpClientFactory.CreateClient(GenesisClient.HttpClientName), accessToken);
+    public GenesisClient Create(string accessToken) => new GenesisClient(httpClientFactory.CreateClient(GenesisClient.HttpClientName), accessToken);
 
     public GenesisClient CreateFromTokenCache() => Create(null);
 }
 
 public static class GenesisServiceCollectionExtensions
 {
-    public static IServiceCollection AddGenesisClientFromConfig(this IServiceCollection services)
-    {
-        return services.AddSingleton<IGenesisClientFactory, GenesisClientFactory>();
-    }
+    public static IServiceCollection AddGenesisClientFromConfig(this IServiceCollection services) =>
+        services.AddSingleton<IGenesisClientFactory, GenesisClientFactory>();
 
-    public static IHttpClientBuilder ConfigureGenesisHttpClient(this IServiceCollection services)
-    {
-        return services.AddHttpClient(GenesisClient.HttpClientName,
+    public static IHttpClientBuilder ConfigureGenesisHttpClient(this IServiceCollection services) =>
+        services.AddHttpClient(GenesisClient.HttpClientName,
             (provider, client) => client.BaseAddress = new Uri(provider.GetRequiredService<LicensingServiceConfiguration>().GenesisApiUrl));
-    }
 }

@@ -1,6 +1,5 @@
 /*
- * Small helpers shared by several areas: the SHA-1 digest behind the machine id, and turning an
- * HTTP response into its body or an exception that carries the server's status and message.
+ * Helpers: the SHA-1 digest of the machine id, and the body of a successful HTTP response.
  */
 using System.Security.Cryptography;
 using System.Text;

@@ -1,6 +1,5 @@
 /*
- * Tells which operating system the client runs on, and whether a folder can be written, so that
- * callers can choose platform-specific values and fail early on read-only targets.
+ * The operating system the client runs on, and whether a folder can be written.
  */
 
 namespace Unity.Licensing.Platform;

@@ -1,6 +1,6 @@
 /*
- * Shared services: the HTTP logging handler, the static service locator, and the orchestrator
- * that loads the licences at start and updates the entitlement licence on a timer.
+ * The HTTP logging handler, the static service locator, and the orchestrator that loads the
+ * licences at start and updates the entitlement licence on a timer.
  */
 using log4net;
 using Microsoft.Extensions.DependencyInjection;

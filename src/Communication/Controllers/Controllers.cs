@@ -1,6 +1,5 @@
 /*
- * The controllers of the pipe messages: each reads the fields of one request and answers with a
- * JSON object; ApiPipeHandler adds the response's messageType.
+ * The controllers of the pipe messages, each answering one request with a JSON object.
  */
 using System.Text.Json.Nodes;
 using Unity.Licensing.Client.Services.LicenseActivation;
@@ -92,7 +91,6 @@ public class EntitlementDetailsController(PipeContext context, IEntitlementResol
     public override Task<JsonObject> HandleAsync(JsonObject message)
     {
         var id = (string)message["entitlementId"];
-        var packageName = (string)message["packageName"];
         var details = new JsonArray(resolverProvider.Resolver.Entitlements.Where(e => e.Id == id).Select(e => (JsonNode)new JsonObject
         {
             ["owner"] = e.Owner, ["startDate"] = e.StartDate, ["expirationDate"] = e.ExpirationDate, ["file"] = e.File, ["granted"] = e.Granted, ["reason"] = e.Reason
@@ -100,8 +98,8 @@ public class EntitlementDetailsController(PipeContext context, IEntitlementResol
         return Task.FromResult(new JsonObject
         {
             ["entitlements"] = details,
-            ["context"] = new JsonObject(contextProvider.Select(p => new System.Collections.Generic.KeyValuePair<string, JsonNode>(p.Key, p.Value))),
-            ["packageAllowed"] = packageName != null && packageEnforcer.IsPackageAllowed(packageName)
+            ["context"] = new JsonObject(contextProvider.Select(p => new KeyValuePair<string, JsonNode>(p.Key, p.Value))),
+            ["packageAllowed"] = message["packageName"] is JsonValue name && packageEnforcer.IsPackageAllowed((string)name)
         });
     }
 }

@@ -1,6 +1,5 @@
 /*
- * Describes this machine for a manual activation request: OS, architecture, processor count,
- * machine name and the .NET runtime.
+ * Describes this machine for a manual activation request.
  */
 using System.Runtime.InteropServices;
 

@@ -1,6 +1,5 @@
 /*
- * The file calls that the licensing services make, behind one class so that they read the same
- * way everywhere; writing a file creates its folder first.
+ * The file calls that the services make; writing a file creates its folder first.
  */
 using System.Xml;
 

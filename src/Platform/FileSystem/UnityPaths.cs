@@ -1,6 +1,5 @@
 /*
- * Locates the per-user Unity directory and the two services configuration files in its config
- * folder. On Linux the user directory follows XDG_DATA_HOME.
+ * The per-user Unity directory (on Linux under XDG_DATA_HOME) and the services configuration files.
  */
 
 namespace Unity.Licensing.Platform.FileSystem;

@@ -1,7 +1,6 @@
 /*
- * Manual licence activation: builds an XML request holding the machine id, the system information
- * and the product, and writes it to a folder that the user can write, in a file named after the
- * product.
+ * Manual licence activation: an XML request with the machine id, system information and product,
+ * written to a writable folder.
  */
 using System.Xml;
 using Unity.Licensing.EntitlementContext;

@@ -1,7 +1,6 @@
 /*
- * Remote licensing: floating leases and sessions on the licensing server, and the Genesis web API
- * calls for the entitlement licence, activations and seats. A lease file is written or removed only
- * after the server accepts the request.
+ * Floating leases and sessions, and the web API calls for the licence, activations and seats. A
+ * lease file is written or removed only after the server accepts.
  */
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;

@@ -1,6 +1,5 @@
 /*
- * Downloads the package access list, checks it against the shipped XSD and only then replaces the
- * cached copy that PackageEnforcer reads.
+ * Downloads the package access list and caches it only when it passes the XSD.
  */
 using Unity.Licensing.Client.Configuration;
 using Unity.Licensing.EntitlementResolver.Package.Xml;

@@ -1,5 +1,5 @@
 /*
- * Asks the licensing server to replicate this machine's entitlements and returns its answer.
+ * Asks the licensing server to replicate this machine's entitlements.
  */
 using System.Net.Http.Json;
 using Unity.Licensing.Client.Configuration;

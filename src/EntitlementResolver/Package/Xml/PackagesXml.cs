@@ -1,6 +1,5 @@
 /*
- * The package access list: validated against the embedded packages.xsd, read into package name
- * and entitlement pairs, and cached in the user directory.
+ * The package access list: validated against the embedded packages.xsd and read into entries.
  */
 using System.Xml;
 using System.Xml.Linq;
