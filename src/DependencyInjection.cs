@@ -66,7 +66,7 @@ namespace Unity.Licensing.Client
             // The logging handler must be in the container before AddHttpMessageHandler, because
             // the handler factory resolves it from the provider whenever it builds the pipeline
             // for the builder that ConfigureGenesisHttpClient returns.
-            services.AddSingleton<LoggingHttpHandler<GenesisClient>>()
+            services.AddTransient<LoggingHttpHandler<GenesisClient>>()
                     .AddGenesisClientFromConfig()
                     .ConfigureGenesisHttpClient()
                     .AddHttpMessageHandler<LoggingHttpHandler<GenesisClient>>();
@@ -87,7 +87,7 @@ namespace Unity.Licensing.Client
         {
             var httpClientBuilder = services
                 .AddSingleton<LicensingServiceConfiguration>()
-                .AddSingleton<LoggingHttpHandler<FloatingLicensingService>>()
+                .AddTransient<LoggingHttpHandler<FloatingLicensingService>>()
                 .AddHttpClient<IFloatingLicensingService, FloatingLicensingService>(client =>
                 {
                     // HttpClient.Timeout bounds the whole send, including the retry handler below,
@@ -125,7 +125,7 @@ namespace Unity.Licensing.Client
         {
             var httpClientBuilder = services
                 .AddSingleton<PackageServiceConfiguration>()
-                .AddSingleton<LoggingHttpHandler<PackageService>>()
+                .AddTransient<LoggingHttpHandler<PackageService>>()
                 .AddSingleton<PackagesXmlSchemaValidator>()
                 .AddSingleton<IPackagesXmlReader, PackagesXmlReader>()
                 .AddHttpClient<IPackageService, PackageService>()
@@ -160,7 +160,7 @@ namespace Unity.Licensing.Client
         
         public static IHttpClientBuilder AddReplicationServiceClient(this IServiceCollection services)
         {
-            // Unlike the other logging handlers, this one is transient, so each pipeline build
+            // Like the other logging handlers, this one is transient, so each pipeline build
             // gets its own instance.
             return services.AddTransient<LoggingHttpHandler<ReplicationService>>()
                 .AddHttpClient<IReplicationService, ReplicationService>()

@@ -4,6 +4,7 @@
 using System.Net;
 using System.Xml.Schema;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Http;
 using Unity.Licensing.Client.Communication;
 using Unity.Licensing.Client.Configuration;
 using Unity.Licensing.Client.Services.LicenseActivation;
@@ -27,7 +28,7 @@ public class Tests
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
         new Infrastructure.FileSystem.FileSystem().WriteAllText(UnityPaths.ServicesConfigurationFile,
-            "{\"licensingServiceBaseUrl\":\"http://localhost\",\"packagesAclUrl\":\"http://localhost/p.xml\",\"licenseUpdateMaxIntervalMinutes\":3,\"clientContext\":{\"Site\":\"test\"}}");
+            "{\"licensingServiceBaseUrl\":\"http://localhost\",\"genesisApiUrl\":\"http://localhost\",\"packagesAclUrl\":\"http://localhost/p.xml\",\"licenseUpdateMaxIntervalMinutes\":3,\"clientContext\":{\"Site\":\"test\"}}");
         m_Provider = new ServiceCollection().AddSingleton(new Options()).AddServiceConfiguration().AddContextProvider()
             .AddPackageService().AddMultiClientPipeServer().BuildServiceProvider();
     }
@@ -91,6 +92,16 @@ public class Tests
         Assert.Contains("ErrorResponse", answers[3]);
         Assert.Contains("ErrorResponse", answers[4]);
         Assert.Contains("HandshakeResponse", answers[5]);
+    }
+
+    [Fact]
+    public void HttpPipelinesAreRebuiltAfterTheirLifetime()
+    {
+        var factory = new ServiceCollection().AddSingleton(new Options()).AddServiceConfiguration().AddGenesisClientWithLogging().AddFloatingLicensingService().AddPackageService()
+            .ConfigureAll<HttpClientFactoryOptions>(o => o.HandlerLifetime = TimeSpan.FromSeconds(1)).BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        for (var i = 0; i < 2; i++, Thread.Sleep(1500))
+            foreach (var name in new[] { nameof(GenesisClient), nameof(IFloatingLicensingService), nameof(IPackageService) })
+                factory.CreateClient(name);
     }
 
     private class Refuser : HttpMessageHandler
