@@ -99,9 +99,12 @@ public class Tests
     {
         var factory = new ServiceCollection().AddSingleton(new Options()).AddServiceConfiguration().AddGenesisClientWithLogging().AddFloatingLicensingService().AddPackageService()
             .ConfigureAll<HttpClientFactoryOptions>(o => o.HandlerLifetime = TimeSpan.FromSeconds(1)).BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-        for (var i = 0; i < 2; i++, Thread.Sleep(1500))
+        foreach (var wait in new[] { 0, 1500 })
+        {
+            Thread.Sleep(wait);
             foreach (var name in new[] { nameof(GenesisClient), nameof(IFloatingLicensingService), nameof(IPackageService) })
                 factory.CreateClient(name);
+        }
     }
 
     private class Refuser : HttpMessageHandler
