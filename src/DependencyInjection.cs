@@ -219,7 +219,7 @@ namespace Unity.Licensing.Client
             services.AddSingleton<IGenesisLicensingService>(
                 p =>
                     new GenesisLicensingService(p.GetService<IGenesisClientFactory>().CreateFromTokenCache(),
-                        new global::Unity.Licensing.Infrastructure.FileSystem.FileSystem(), p.GetService<IContextProvider>()));
+                        new Infrastructure.FileSystem.FileSystem(), p.GetService<IContextProvider>()));
 
             return services;
         }
@@ -267,7 +267,7 @@ namespace Unity.Licensing.Client
                             return new ManualLicenseActivationController(
                                 new ManualLicenseActivationService(
                                 new XmlLicenseActivationRequestGenerator(provider.GetService<IContextProvider>(), SystemInfoProvider.GetSystemInfo(), PlatformHelper.RuntimeInfo),
-                                new XmlLicenseActivationRequestWriter(new global::Unity.Licensing.Infrastructure.FileSystem.FileSystem(), new PlatformPermissionService(), new global::Unity.Licensing.Infrastructure.FileSystem.XmlWriter())
+                                new XmlLicenseActivationRequestWriter(new Infrastructure.FileSystem.FileSystem(), new PlatformPermissionService(), new Infrastructure.FileSystem.XmlWriter())
                                 ));
                         case "EntitlementDetailsRequest":
                             // Dependencies come from the static ServiceLocator, not from the
